@@ -1,0 +1,6 @@
+namespace Kiln.TestKit;
+
+/// <summary>
+/// Service is zero, so an unset AskKind means a service ask.
+/// </summary>
+internal enum AskKind { Service, Feature }
