@@ -91,6 +91,34 @@ public sealed class FakePlayer
     /// </summary>
     public bool Leave() => _owner.Leave(this);
 
+    /// <summary>The record the players table hands out, with the position of the last scan.</summary>
+    internal unsafe PlayersAbi.Player Native(uint state)
+    {
+        var p = new PlayersAbi.Player
+        {
+            Size = (uint)sizeof(PlayersAbi.Player),
+            Entity = Entity.Value,
+            Slot = (uint)Slot,
+            State = state,
+            Flags = PlayersAbi.HasSteamId | PlayersAbi.HasAdmin | PlayersAbi.HasPermissions,
+            Permissions = (uint)Rights,
+            UserGroup = UserGroupId,
+            Handle = Handle,
+            IsAdmin = IsAdmin ? (byte)1 : (byte)0,
+            SteamId = SteamId,
+            JoinedStep = JoinedStep,
+        };
+        if (SeenPosition is { } at)
+        {
+            p.Flags |= PlayersAbi.HasPosition;
+            (p.X, p.Y, p.Z) = (at.X, at.Y, at.Z);
+        }
+        var name = System.Text.Encoding.UTF8.GetBytes(Name);
+        p.NameLen = (uint)name.Length;
+        name.CopyTo(new Span<byte>(p.Name, PlayersAbi.NameMax));
+        return p;
+    }
+
     /// <summary>
     /// Entity is derived from Slot, so this text never depends on the fake's state.
     /// </summary>

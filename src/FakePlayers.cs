@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Kiln.Api.Game;
 namespace Kiln.TestKit;
 /// <summary>The players table: <c>status</c>, <c>list</c>, <c>get</c>, <c>find_name</c>,
 /// <c>find_steam_id</c>, <c>position</c>, and <c>events</c>. A game's list calls have to work against it.</summary>
@@ -17,6 +18,31 @@ internal static partial class PlayersTable
     private static unsafe PlayersAbi.Table* _table;
 
     private static PlayersFake? Fake => FakeTables.Active(FakeTables.PlayersService)?.PlayersFake;
+
+    /// <summary>The table, allocated once in native memory with this file's entries.</summary>
+    public static unsafe nint Create()
+    {
+        if (_table == null)
+        {
+            var table = (PlayersAbi.Table*)NativeMemory.AllocZeroed((nuint)sizeof(PlayersAbi.Table));
+            table->Header = new ServiceHeader { Size = (uint)sizeof(PlayersAbi.Table), Version = PlayersAbi.Version };
+            table->Status = &Status;
+            table->List = &List;
+            table->Get = &Get;
+            table->FindName = &FindName;
+            table->FindSteamId = &FindSteamId;
+            table->Position = &Position;
+            table->Events = &Events;
+            table->LastSeq = &LastSeq;
+            table->Subscribe = &Subscribe;
+            table->Unsubscribe = &Unsubscribe;
+            table->RawSlot = &RawSlot;
+            table->ReplayLog = &ReplayLog;
+            table->ProbePosition = &ProbePosition;
+            _table = table;
+        }
+        return (nint)_table;
+    }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static unsafe int Status(PlayersAbi.Status* out_)

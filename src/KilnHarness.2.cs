@@ -225,6 +225,31 @@ internal sealed class KitBackend : IKilnBackend
         }
     }
 
+    /// <summary>Register a fake's native table and report its service available.</summary>
+    public void RegisterTable(string name, nint table)
+    {
+        lock (_lock)
+        {
+            _ = new FakeServiceRegistration(_tables, name, table);
+        }
+        Capabilities.Report(CapabilityOwner, name, CapState.Available, CapReason.None, "faked by the test kit", CapabilityOwner);
+    }
+
+    /// <summary>The registered table; else the ask is recorded for the mod that made it, and 0.</summary>
+    public nint Service(string name, uint minVersion)
+    {
+        lock (_lock)
+        {
+            if (_tables.TryGetValue(name, out var table))
+            {
+                return table;
+            }
+        }
+        Asked.Record(AskKind.Service, name, HostAccess.Current?.Info.Id);
+        MissCaches.Note();
+        return 0;
+    }
+
     public bool HasTable(string name)
     {
         lock (_lock)

@@ -159,7 +159,7 @@ public sealed class KilnHarness : IDisposable
             // its mods add is not in the snapshot and can be removed later.
             _mods = new ModManager(_host, ModsDirectory, DataDirectory, new ModManagerOptions
             {
-                Side = ManifestSide.Server,
+                Side = ModSide.Server,
                 KilnVersion = KitBackend.KilnVersion,
                 KilnBuild = KilnBuild.Of(typeof(Kiln.Mod).Assembly),
                 HasFeature = Game.HasFeature,
@@ -1168,7 +1168,7 @@ public sealed class KilnHarness : IDisposable
         }
         // A leak at the end is only logged, because Dispose must go on with its cleanup.
         if (_mods.CollectAndCountLeaks(out var leaks) > 0)
-            _host.Log(LogLevel.Warn, "testkit: the load context of " + string.Join(", ", leaks) + " was still alive when the harness ended");
+            _host.Log(LogLevel.Warning, "testkit: the load context of " + string.Join(", ", leaks) + " was still alive when the harness ended");
     }
 
     // ---- the per-step driver ----------------------------------------------
@@ -1324,7 +1324,7 @@ public sealed class KilnHarness : IDisposable
         Lifecycle.Phase = ServerPhase.Running;
         Lifecycle.StartedAtStep = step;
         if (source == "timeout")
-            _host.Log(LogLevel.Warn, "lifecycle: 'Switching state from LoadEcsScene to Run' not seen in the game log; ServerStarted fires anyway");
+            _host.Log(LogLevel.Warning, "lifecycle: 'Switching state from LoadEcsScene to Run' not seen in the game log; ServerStarted fires anyway");
         _mods.PostEvent(new ServerStartedEvent(step, source));
         _host.Log(LogLevel.Info, $"lifecycle: server started (step {step}, {source})");
         // RunAllInTheRunner sets SuppressAutoTests so that the auto tests do not start a second
@@ -1676,12 +1676,12 @@ public sealed class KilnHarness : IDisposable
             }
             catch (Exception ex)
             {
-                _host.Log(LogLevel.Warn, $"testkit: retiring {mod.Id} after the harness was stopped failed: {ex.GetType().Name}: {ex.Message}");
+                _host.Log(LogLevel.Warning, $"testkit: retiring {mod.Id} after the harness was stopped failed: {ex.GetType().Name}: {ex.Message}");
             }
         }
         try { UnloadCaches.Clear(_host.Log); }
-        catch (Exception ex) { _host.Log(LogLevel.Warn, "testkit: clearing the loader's caches failed: " + ex.Message); }
-        _host.Log(LogLevel.Warn, "testkit: harness stopped (" + _tick.AbandonReason + "); retired without OnUnload: " + (retired.Count == 0 ? "none" : string.Join(", ", retired)));
+        catch (Exception ex) { _host.Log(LogLevel.Warning, "testkit: clearing the loader's caches failed: " + ex.Message); }
+        _host.Log(LogLevel.Warning, "testkit: harness stopped (" + _tick.AbandonReason + "); retired without OnUnload: " + (retired.Count == 0 ? "none" : string.Join(", ", retired)));
     }
 
     // ---- the world ----------------------------------------------------------

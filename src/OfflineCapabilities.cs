@@ -1,10 +1,4 @@
-using Kiln.Api.Characters;
-using Kiln.Api.Console;
 using Kiln.Api.Game;
-using Kiln.Api.Players;
-using Kiln.Api.Saves;
-using Kiln.Api.Spawn;
-using Kiln.Api.Strings;
 
 namespace Kiln.TestKit;
 

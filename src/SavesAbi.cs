@@ -20,7 +20,14 @@ internal static class SavesAbi
 
     // flags
     public const uint FlagSync = 1, FlagHasGuid = 2, FlagNewWorld = 4,
-                      FlagTimeout = 8;
+                      FlagTimeout = 8, SaveSnapshotCapture = 0x10;
+
+    // results
+    public const int Ok = 0, Argument = 1, NoEvent = 2, NotRunning = 3,
+                     InvalidState = 4, BufferTooSmall = 5, Unsupported = 6;
+
+    // pump kinds (2: the shutdown save's last pump)
+    public const uint DrainRequests = 0, DrainScan = 1;
 
     // Status.State
     public const uint StateNone = 0, StateLoading = 1, StateRunning = 2,

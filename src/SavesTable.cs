@@ -33,6 +33,31 @@ internal static unsafe class SavesTable
     /// <summary>Whether the service has a pump registered.</summary>
     public static bool HasPump => _pump != null;
 
+    /// <summary>The table, allocated once in native memory with this file's entries.</summary>
+    public static nint Create()
+    {
+        if (_table == null)
+        {
+            var table = (SavesAbi.Table*)NativeMemory.AllocZeroed((nuint)sizeof(SavesAbi.Table));
+            table->Header = new ServiceHeader { Size = (uint)sizeof(SavesAbi.Table), Version = SavesAbi.Version };
+            table->GetStatus = &GetStatus;
+            table->Request = &Request;
+            table->NextEvent = &NextEvent;
+            table->SetPump = &SetPump;
+            table->Path = &Path;
+            table->SetPumpInterval = &SetPumpInterval;
+            _table = table;
+        }
+        return (nint)_table;
+    }
+
+    /// <summary>Call the pump the service registered, if any.</summary>
+    public static void CallPump(uint kind)
+    {
+        var pump = _pump;
+        if (pump != null) pump(kind, _pumpUser);
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static int GetStatus(SavesAbi.Status* out_)
     {
@@ -58,11 +83,11 @@ internal static unsafe class SavesTable
         {
             var fake = Fake;
             if (fake == null) return SavesAbi.NotRunning;     // no game run
-            // Only snapshots can be requested from outside; the shutdown save comes from the kit
-            // itself, and any other reason is an argument error.
+            // Only a request save can be asked for from outside; the shutdown save comes from the
+            // kit itself, and any other reason is an argument error.
             return reason switch
             {
-                SavesAbi.ReasonSnapshot => fake.Request(reason),
+                SavesAbi.ReasonRequest => fake.Request(reason),
                 SavesAbi.ReasonShutdown => SavesAbi.InvalidState,
                 _ => SavesAbi.Argument
             };

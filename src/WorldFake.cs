@@ -113,7 +113,7 @@ internal sealed partial class WorldFake
         rc = SavesAbi.Ok;
         switch (kind)
         {
-            case SavesAbi.PathSave: return SaveDirectory;
+            case SavesAbi.PathSaveDir: return SaveDirectory;
             case SavesAbi.PathData: return DataRoot;
             case SavesAbi.PathBackups: return BackupsDirectory;
             case SavesAbi.PathWorldFile: rc = SavesAbi.Unsupported; return null;
@@ -140,13 +140,13 @@ internal sealed partial class WorldFake
                 // The autosave timer starts at load; for example, a world loaded at 5,000 ms with
                 // no request arms an autosave at 35,000 ms.
                 _lastRequestMs = now;
-                Queue(new SavesAbi.Event { Kind = SavesAbi.EventWorldLoaded, Step = step, Revision = Revision,
+                Queue(new SavesAbi.Event { Kind = SavesAbi.EvLoaded, Step = step, Revision = Revision,
                                            WorldUnix = Unix, Flags = Revision == 0 ? SavesAbi.FlagNewWorld : 0 });
             }
 
             // A request waiting while no world is loaded fails once it has waited out the timeout.
             if (_pending is { } timed && !_loaded && now - _pendingSinceMs >= RequestTimeoutMs)
-            { _pending = null; _failed++; Queue(new() { Kind = SavesAbi.EventSaveFailed, Reason = timed, Step = step, Revision = Revision, Flags = SavesAbi.FailTimeout }); }
+            { _pending = null; _failed++; Queue(new() { Kind = SavesAbi.EvFailed, Reason = timed, Step = step, Revision = Revision, Flags = SavesAbi.FlagTimeout }); }
 
             if (_loaded)
             {
@@ -219,6 +219,45 @@ internal sealed partial class WorldFake
         lock (_lock) { _killed = true; _pending = null; _writing = null; }
     }
 
+    // ---- the status and the event queue ---------------------------------------------------
+
+    public unsafe void FillStatus(ref SavesAbi.Status status)
+    {
+        lock (_lock)
+        {
+            status.Features = SavesAbi.CanRequest | SavesAbi.CanWrite | SavesAbi.CanLoad | SavesAbi.CanReason;
+            status.State = _killed || !_loaded ? SavesAbi.StateNone : _writing != null ? SavesAbi.StateSaving : SavesAbi.StateRunning;
+            status.LastReason = _lastReason;
+            fixed (byte* guid = status.Guid) Id.TryWriteBytes(new Span<byte>(guid, 16));
+            status.HasGuid = 1;
+            status.Revision = Revision;
+            status.PendingRequest = (ushort)(_pending ?? 0);
+            status.WorldUnix = Unix;
+            status.LastWrittenUnixMs = _lastWrittenUnixMs;
+            status.LastAcceptedUnixMs = _lastAcceptedUnixMs;
+            status.LastDurationMs = _lastDurationMs;
+            status.AutosaveIntervalNs = AutosaveMs * 1_000_000;
+            status.Accepted = _accepted;
+            status.Written = _written;
+            status.Failed = _failed;
+            status.Step = _harness.CurrentStep;
+        }
+    }
+
+    /// <summary>Queue an event for the service (the oldest go past QueueMax); returns its seq.</summary>
+    private unsafe ulong Queue(SavesAbi.Event e)
+    {
+        e.Size = (uint)sizeof(SavesAbi.Event);
+        e.Seq = (ulong)Interlocked.Increment(ref _seq);
+        e.UnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        e.Flags |= SavesAbi.FlagHasGuid;
+        Id.TryWriteBytes(new Span<byte>(e.Guid, 16));
+        _queue.Add(e);
+        if (_queue.Count > QueueMax) _queue.RemoveAt(0);
+        _queuedSincePump = true;
+        return e.Seq;
+    }
+
     // ---- one request's own acceptance and completion ---------------------------------------
 
     private bool Accept(uint reason, ulong step)
@@ -229,7 +268,7 @@ internal sealed partial class WorldFake
         _lastAcceptedUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         _lastRequestMs = _harness.VirtualMs;
         var newRevision = Revision + 1;
-        var seq = Queue(new() { Kind = SavesAbi.EventSaving, Reason = reason, Step = step,
+        var seq = Queue(new() { Kind = SavesAbi.EvSaving, Reason = reason, Step = step,
                                 Revision = newRevision, Flags = SavesAbi.SaveSnapshotCapture });
         _writing = (seq, reason, newRevision, _harness.VirtualMs);
         return true;
@@ -249,7 +288,7 @@ internal sealed partial class WorldFake
         _written++;
         _lastWrittenUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         _lastDurationMs = _harness.VirtualMs - startMs;
-        Queue(new() { Kind = SavesAbi.EventSaveDone, Reason = reason, Step = step, Revision = newRevision,
+        Queue(new() { Kind = SavesAbi.EvWritten, Reason = reason, Step = step, Revision = newRevision,
                       WorldUnix = unix, DurationMs = _lastDurationMs, SaveSeq = seq });
     }
 
