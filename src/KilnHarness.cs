@@ -898,9 +898,10 @@ public sealed class KilnHarness : IDisposable
     {
         var at = reason.IndexOf("needs feature", StringComparison.Ordinal);
         if (at < 0) return reason;
-        // TrimStart removes a plural "s" and spaces. For "needs features a, b, unavailable" this
-        // gives names "a, b" and the text "(why a why b)" is added.
-        var names = reason[(at + "needs feature".Length)..].TrimStart('s', ' ');
+        // A plural "s" goes, then the spaces. For "needs features a, b, unavailable" this gives
+        // names "a, b" and the text "(why a why b)" is added.
+        var names = reason[(at + "needs feature".Length)..];
+        names = (names.StartsWith('s') ? names[1..] : names).TrimStart(' ');
         var end = names.IndexOf(", unavailable", StringComparison.Ordinal);
         if (end >= 0) names = names[..end];
         var whys = names.Split(", ", StringSplitOptions.RemoveEmptyEntries).Select(f => Capabilities.Why(f.Trim()));

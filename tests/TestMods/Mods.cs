@@ -7,3 +7,30 @@ public sealed class HelloMod : Mod
 {
     public override void OnLoad(ModContext context) => context.Log("hello from " + context.Info.Id);
 }
+
+/// <summary>Logs what it sees of the server: its lifecycle events, its hooks, the game's lines and the language.</summary>
+public sealed class LifecycleMod : Mod
+{
+    private ModContext _context = null!;
+
+    public override void OnLoad(ModContext context)
+    {
+        _context = context;
+        context.Log("language " + Game.Language);
+        Events.On<ModsLoadedEvent>(e => context.Log($"mods loaded: {e.Loaded.Length} loaded, {e.Failed.Length} failed"));
+        Events.On<ServerStartingEvent>(e => context.Log($"starting at {e.Step}"));
+        Events.On<ServerStartedEvent>(e => context.Log($"started at {e.Step} from {e.Source}"));
+        Events.On<ServerStoppingEvent>(e => context.Log($"stopping at {e.Step}: {e.Reason}"));
+        context.Pre += t => context.Log($"pre {t.Step}");
+        context.Post += t => context.Log($"post {t.Step}");
+        context.GameLog += (_, text) => context.Log("game said " + text);
+    }
+
+    public override void OnUnload() => _context.Log("unloading");
+}
+
+/// <summary>Throws from OnLoad.</summary>
+public sealed class BrokenMod : Mod
+{
+    public override void OnLoad(ModContext context) => throw new InvalidOperationException("cannot start");
+}
