@@ -8,9 +8,14 @@ harness.StepUntil(() => harness.State == HarnessState.Running);
 foreach (var line in harness.LogsOf(mod))
     Console.WriteLine($"[{line.ModId}] {line.Text}");
 Console.WriteLine($"harness: {harness.State} at step {harness.CurrentStep}");
+Console.WriteLine("greet alice: " + harness.RunCommand("greet alice"));
 
 /// <summary>The example's own mod.</summary>
 public sealed class GreeterMod : Mod
 {
-    public override void OnLoad(ModContext context) => context.Log("greeter loaded");
+    public override void OnLoad(ModContext context)
+    {
+        context.Log("greeter loaded");
+        Commands.Register("greet", (source, args) => $"hello, {string.Join(" ", args)} (from {source.Name})");
+    }
 }

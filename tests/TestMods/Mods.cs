@@ -34,3 +34,14 @@ public sealed class BrokenMod : Mod
 {
     public override void OnLoad(ModContext context) => throw new InvalidOperationException("cannot start");
 }
+
+/// <summary>Registers echo (anyone), kick (needs the kick permission) and crash (throws).</summary>
+public sealed class CommandMod : Mod
+{
+    public override void OnLoad(ModContext context)
+    {
+        Commands.Register("echo", (_, args) => string.Join(" ", args));
+        Commands.Register("kick", (source, args) => $"{source.Name} kicked {args[0]}", permission: "kick");
+        Commands.Register("crash", (_, _) => throw new InvalidOperationException("command broke"));
+    }
+}
