@@ -45,3 +45,29 @@ public sealed class CommandMod : Mod
         Commands.Register("crash", (_, _) => throw new InvalidOperationException("command broke"));
     }
 }
+
+/// <summary>Faults as its id says: pre (each Pre), every30 (each 30th Pre), handler (on ServerStarted), later (scheduled work), lost (an unobserved task).</summary>
+public sealed class FaultyMod : Mod
+{
+    public override void OnLoad(ModContext context)
+    {
+        switch (context.Info.Id)
+        {
+            case "pre": context.Pre += t => throw new InvalidOperationException("pre broke"); break;
+            case "every30": context.Pre += t => { if (t.Step % 30 == 0) throw new InvalidOperationException("pre broke"); }; break;
+            case "handler": Events.On<ServerStartedEvent>(_ => throw new InvalidOperationException("handler broke")); break;
+            case "later": context.Scheduler.Post(() => throw new InvalidOperationException("work broke")); break;
+            case "lost": _ = Task.Run(() => throw new InvalidOperationException("task broke")); break;
+        }
+    }
+}
+
+/// <summary>Keeps itself alive after its unload through a process-wide event.</summary>
+public sealed class LeakyMod : Mod
+{
+    public override void OnLoad(ModContext context) => AppDomain.CurrentDomain.ProcessExit += OnExit;
+
+    private void OnExit(object? sender, EventArgs e)
+    {
+    }
+}
