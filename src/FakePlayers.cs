@@ -412,7 +412,7 @@ internal sealed class PlayersFake(KilnHarness harness)
 
     public IReadOnlyList<FakePlayer> Present
     {
-        get { lock (_lock) return _slots.Where(p => p is not null && p.Phase is FakePlayer.Stage.Joining or FakePlayer.Stage.InGame).ToArray()!; }
+        get { lock (_lock) return _slots.Where(p => p is not null && p.Phase is FakePlayer.Stage.Joining or FakePlayer.Stage.InGame or FakePlayer.Stage.Leaving).ToArray()!; }
     }
 
     internal ulong CurrentStep => harness.CurrentStep;

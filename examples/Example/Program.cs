@@ -9,6 +9,8 @@ foreach (var line in harness.LogsOf(mod))
     Console.WriteLine($"[{line.ModId}] {line.Text}");
 Console.WriteLine($"harness: {harness.State} at step {harness.CurrentStep}");
 Console.WriteLine("greet alice: " + harness.RunCommand("greet alice"));
+harness.Players.Join("alice");
+Console.WriteLine($"players: {string.Join(", ", harness.Players.All)}; world saved at revision {harness.World.Save()}");
 
 /// <summary>The example's own mod.</summary>
 public sealed class GreeterMod : Mod
