@@ -35,7 +35,7 @@ public sealed class BrokenMod : Mod
     public override void OnLoad(ModContext context) => throw new InvalidOperationException("cannot start");
 }
 
-/// <summary>Registers echo (anyone), kick (needs the kick permission) and crash (throws).</summary>
+/// <summary>Registers echo (anyone), kick (needs the kick permission), crash (throws) and feature (the game's answer).</summary>
 public sealed class CommandMod : Mod
 {
     public override void OnLoad(ModContext context)
@@ -43,6 +43,7 @@ public sealed class CommandMod : Mod
         Commands.Register("echo", (_, args) => string.Join(" ", args));
         Commands.Register("kick", (source, args) => $"{source.Name} kicked {args[0]}", permission: "kick");
         Commands.Register("crash", (_, _) => throw new InvalidOperationException("command broke"));
+        Commands.Register("feature", (_, args) => Game.HasFeature(args[0]) ? "on" : "off");
     }
 }
 
