@@ -1403,6 +1403,9 @@ public sealed class KilnHarness : IDisposable
     public IReadOnlyList<KilnTestResult> RunTests(ModHandle mod, KilnTestOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(mod);
+        // Each test is started here by name, so the auto tests must not start a second run of the
+        // same mod when Boot starts the server (one of its tests would run under another's watch).
+        _mods.SuppressAutoTests = true;
         Boot();
         var names = Call(() => TestNamesOf(mod.Id));
         var results = new List<KilnTestResult>();
@@ -1463,12 +1466,8 @@ public sealed class KilnHarness : IDisposable
         var watchdogBudget = runnerTimeout + options.WatchdogGrace;
         var watchdog = new Watchdog { Budget = watchdogBudget, Subject = "test " + name };
         var watch = new UnavailableWatch(_tick.Thread);
-        long logMark;
-        // The log and ask marks are taken before the run, so the result holds only lines and asks
-        // from this test.
-        lock (_logLock) logMark = _logSequence;
+        long logMark = 0, askedMark = 0;
         Call(MissCaches.Rearm);
-        var askedMark = KitBackend.Instance.Asked.Mark();
         var runnerFaults = new List<string>();
         Kiln.Testing.TestReport? report = null;
         string? error = null;
@@ -1486,6 +1485,10 @@ public sealed class KilnHarness : IDisposable
             {
                 if (!started)
                 {
+                    // The log and ask marks are taken before each start, so the result holds only
+                    // lines and asks from this test, not from a run it waited for.
+                    lock (_logLock) logMark = _logSequence;
+                    askedMark = KitBackend.Instance.Asked.Mark();
                     // The "=" prefix selects the test by its exact name.
                     var startError = Call(() => _mods.StartTests(id, "=" + name,
                         (r, e) => { report = r; error = e; finished = true; }, out var why) ? null : why);
