@@ -47,7 +47,7 @@ public sealed class CommandMod : Mod
     }
 }
 
-/// <summary>Faults as its id says: pre (each Pre), every30 (each 30th Pre), handler (on ServerStarted), later (scheduled work), lost (an unobserved task).</summary>
+/// <summary>Faults as its id says: pre (each Pre), every30 (each 30th Pre), handler (on ServerStarted), later (scheduled work), lost (an unobserved task); asker asks for kiln.items at each Pre.</summary>
 public sealed class FaultyMod : Mod
 {
     public override void OnLoad(ModContext context)
@@ -59,6 +59,7 @@ public sealed class FaultyMod : Mod
             case "handler": Events.On<ServerStartedEvent>(_ => throw new InvalidOperationException("handler broke")); break;
             case "later": context.Scheduler.Post(() => throw new InvalidOperationException("work broke")); break;
             case "lost": _ = Task.Run(() => throw new InvalidOperationException("task broke")); break;
+            case "asker": context.Pre += _ => Services.Get("kiln.items", 1); break;
         }
     }
 }
