@@ -50,11 +50,7 @@ public sealed partial class ModManager : IModsBackend, IDisposable
         _host = host;
         _modsDir = modsDir;
         _options = options;
-        DataDirectory = dataDir;
     }
-
-    /// <summary>The data folder the mods keep their files under.</summary>
-    public string DataDirectory { get; }
 
     /// <summary>The loaded mods, in load order.</summary>
     public IReadOnlyList<LoadedMod> Mods

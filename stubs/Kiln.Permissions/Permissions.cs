@@ -36,7 +36,7 @@ namespace Kiln.Permissions
         }
 
         /// <summary>The console may run everything; a player what its name or its user group is granted.</summary>
-        public static bool Allows(CommandSource source, string permission)
+        internal static bool Allows(CommandSource source, string permission)
         {
             if (source.Player is not { } player) return true;
             lock (Lock)

@@ -101,11 +101,6 @@ namespace Kiln
             RegistryChanged?.Invoke();
         }
 
-        public static object? Get(string name)
-        {
-            lock (Registered) return Registered.GetValueOrDefault(name);
-        }
-
         /// <summary>Forget every registration, and the world configs' folder with them.</summary>
         public static void Reset()
         {
