@@ -53,12 +53,18 @@ public sealed class FaultTests
         using var harness = new KilnHarness();
         harness.Load<FaultyMod>(new ModManifest("lost"));
         harness.Step();
-        Thread.Sleep(200);
-        var fault = Assert.Throws<ModFaultException>(() => harness.Run(() =>
+        // The task faults on the thread pool; the collection during the call finds it unobserved.
+        Exception? fault = null;
+        for (var i = 0; i < 40 && fault is null; i++)
         {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-        }));
+            Thread.Sleep(50);
+            fault = Record.Exception(() => harness.Run(() =>
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }));
+        }
+        Assert.IsType<ModFaultException>(fault);
         Assert.Equal("mod lost threw in an unobserved task (1/5): InvalidOperationException: task broke", fault.Message);
     }
 }
