@@ -1,6 +1,8 @@
 // Stand-in for the host's Kiln.Host (the host is not here; see README.md): what the loader is
 // handed, its fault policy and crash reports.
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Kiln.Host;
 
@@ -93,22 +95,22 @@ public sealed class Manifest
     {
         var path = Path.Combine(folder, "kiln.mod.json");
         if (!File.Exists(path)) throw new InvalidDataException("no kiln.mod.json in " + folder);
-        System.Text.Json.Nodes.JsonObject json;
+        JsonObject json;
         try
         {
-            json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path), documentOptions: new()
+            json = JsonNode.Parse(File.ReadAllText(path), documentOptions: new()
             {
-                CommentHandling = System.Text.Json.JsonCommentHandling.Skip,
+                CommentHandling = JsonCommentHandling.Skip,
                 AllowTrailingCommas = true,
-            }) as System.Text.Json.Nodes.JsonObject ?? throw new InvalidDataException("kiln.mod.json is not one JSON object");
+            }) as JsonObject ?? throw new InvalidDataException("kiln.mod.json is not one JSON object");
         }
-        catch (System.Text.Json.JsonException ex)
+        catch (JsonException ex)
         {
             throw new InvalidDataException("kiln.mod.json is not valid JSON: " + ex.Message);
         }
         string? Text(string key) => json[key]?.ToString();
         var dependencies = new Dictionary<string, (string, bool)>(StringComparer.Ordinal);
-        if (json["dependencies"] is System.Text.Json.Nodes.JsonObject deps)
+        if (json["dependencies"] is JsonObject deps)
             foreach (var (id, value) in deps)
                 dependencies[id] = (value?["version"]?.ToString() ?? "*", value?["optional"]?.GetValue<bool>() ?? false);
         var side = Text("side") ?? "both";
@@ -121,7 +123,7 @@ public sealed class Manifest
             EntryType = Text("entryType"),
             Side = Enum.TryParse<ModSide>(side, ignoreCase: true, out var s) ? s : throw new InvalidDataException("unknown side " + side),
             Dependencies = dependencies,
-            Features = json["features"] is System.Text.Json.Nodes.JsonArray f ? f.Select(x => x!.ToString()).ToArray() : [],
+            Features = json["features"] is JsonArray f ? f.Select(x => x!.ToString()).ToArray() : [],
             Tests = json["tests"]?["timeoutSeconds"] is { } t ? new TestsSection(t.GetValue<int>()) : null,
         };
     }

@@ -78,16 +78,8 @@ public sealed partial class ModManager : IModsBackend, IDisposable
     {
         var found = new List<(Manifest Manifest, string Folder)>();
         foreach (var folder in Directory.EnumerateDirectories(_modsDir).Order(StringComparer.Ordinal))
-        {
-            try
-            {
-                found.Add((Manifest.Read(folder), folder));
-            }
-            catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or IOException)
-            {
-                Fail(Path.GetFileName(folder), null, ex.Message);
-            }
-        }
+            if (ReadOrFail(folder) is { } manifest)
+                found.Add((manifest, folder));
         var done = new HashSet<string>(StringComparer.Ordinal);
         void Visit((Manifest Manifest, string Folder) mod)
         {
@@ -106,16 +98,8 @@ public sealed partial class ModManager : IModsBackend, IDisposable
         {
             case ModOperation.Load:
                 var folder = Path.Combine(_modsDir, idOrFolder);
-                Manifest manifest;
-                try
-                {
-                    manifest = Manifest.Read(folder);
-                }
-                catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or IOException)
-                {
-                    Fail(idOrFolder, null, ex.Message);
-                    return new(false, ex.Message);
-                }
+                if (ReadOrFail(folder) is not { } manifest)
+                    return new(false, ((IModsBackend)this).Get(idOrFolder)!.Error!);
                 if (Find(manifest.Id) is not null) return new(false, $"mod {manifest.Id} is loaded already");
                 var error = LoadOne(manifest, folder);
                 return new(error is null, error ?? $"mod {manifest.Id} loaded");
@@ -131,6 +115,20 @@ public sealed partial class ModManager : IModsBackend, IDisposable
                 return new(failed.Count == 0, failed.Count == 0 ? $"mod {idOrFolder} reloaded" : string.Join("; ", failed));
             default:
                 throw new ArgumentOutOfRangeException(nameof(operation));
+        }
+    }
+
+    /// <summary>The folder's manifest; null, with the folder's mod failed, when it can't be read.</summary>
+    private Manifest? ReadOrFail(string folder)
+    {
+        try
+        {
+            return Manifest.Read(folder);
+        }
+        catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or IOException)
+        {
+            Fail(Path.GetFileName(folder), null, ex.Message);
+            return null;
         }
     }
 
