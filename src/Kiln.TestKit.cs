@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using Kiln.Api;
 using Kiln.Host;
@@ -54,6 +55,10 @@ internal static partial class MissCaches
             }
             lock (Lock)
             {
+                // What is noted of a collectible mod goes when its load context unloads, so the
+                // kit's cache never keeps an unloaded mod alive.
+                if (!Askers.Any(a => a.Assembly == type.Assembly) && AssemblyLoadContext.GetLoadContext(type.Assembly) is { IsCollectible: true } context)
+                    context.Unloading += Forget;
                 for (var t = type; t is not null; t = t.DeclaringType)
                 {
                     // Nested types add their outer types too, since the flag fields can live on an
@@ -108,8 +113,9 @@ internal static partial class MissCaches
                 try
                 {
                     // A slot holding any non-zero address means the lookup succeeded, so its miss
-                    // flag is left as it is.
-                    if (slot.Any(f => f.GetValue(null) is Pointer p && (nint)Pointer.Unbox(p) != 0))
+                    // flag is left as it is. A data pointer boxes as a Pointer, a function pointer as
+                    // an IntPtr.
+                    if (slot.Any(f => f.GetValue(null) switch { Pointer p => (nint)Pointer.Unbox(p) != 0, nint n => n != 0, _ => false }))
                     {
                         continue; // a slot resolved: the flag is accurate
                     }
@@ -122,6 +128,19 @@ internal static partial class MissCaches
                     // A cctor that throws on read, or a moved field: nothing to reset.
                 }
             }
+        }
+    }
+
+    /// <summary>Drop what was noted of the types of an unloading load context.</summary>
+    private static void Forget(AssemblyLoadContext context)
+    {
+        bool Gone(Type t) => AssemblyLoadContext.GetLoadContext(t.Assembly) == context;
+        lock (Lock)
+        {
+            Askers.RemoveWhere(Gone);
+            Known.RemoveWhere(Gone);
+            Assemblies.RemoveWhere(a => AssemblyLoadContext.GetLoadContext(a) == context);
+            Sites.RemoveAll(s => Gone(s.Flag.DeclaringType!));
         }
     }
 
@@ -142,7 +161,7 @@ internal static partial class MissCaches
             return; // a cctor that throws on read: nothing to reset
         }
         // Writable function-pointer slots, unfiltered by name: a type without any has no miss cache.
-        var slots = fields.Where(f => f.FieldType.IsPointer && !f.IsInitOnly && !f.IsLiteral).ToArray();
+        var slots = fields.Where(f => (f.FieldType.IsPointer || f.FieldType.IsFunctionPointer) && !f.IsInitOnly && !f.IsLiteral).ToArray();
         if (slots.Length == 0)
         {
             return;

@@ -98,6 +98,12 @@ namespace Kiln
         public static void Register(string name, object defaults)
         {
             lock (Registered) Registered[name] = defaults;
+            // A mod's registration goes with the mod, as its commands do.
+            HostAccess.Current?.OnRetire(() =>
+            {
+                lock (Registered)
+                    if (Registered.GetValueOrDefault(name) == defaults) Registered.Remove(name);
+            });
             RegistryChanged?.Invoke();
         }
 

@@ -93,6 +93,21 @@ public sealed class UnloadTests
     }
 
     [Fact]
+    public void WhatTheKitAndTheHostKeepOfAModGoesWithItsUnload()
+    {
+        using var harness = new KilnHarness();
+        // asker misses kiln.items at each step; configured registers its config defaults.
+        var asker = harness.Load<FaultyMod>(new ModManifest("asker"));
+        var configured = harness.Load<ConfiguredMod>(new ModManifest("configured"));
+        harness.Step();
+        harness.Reload(asker);
+        harness.Reload(configured);
+        harness.Step();
+        harness.Unload(asker);
+        harness.Unload(configured);
+    }
+
+    [Fact]
     public void ModKeptAliveAfterItsUnloadIsALeak()
     {
         using var harness = new KilnHarness();

@@ -64,6 +64,17 @@ public sealed class FaultyMod : Mod
     }
 }
 
+/// <summary>Registers its config defaults.</summary>
+public sealed class ConfiguredMod : Mod
+{
+    public override void OnLoad(ModContext context) => Config.Register(context.Info.Id, new Defaults());
+
+    private sealed class Defaults
+    {
+        public int Radius { get; set; } = 5;
+    }
+}
+
 /// <summary>Keeps itself alive after its unload through a process-wide event.</summary>
 public sealed class LeakyMod : Mod
 {

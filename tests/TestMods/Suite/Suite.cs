@@ -68,15 +68,24 @@ public static class Suite
     }
 }
 
-/// <summary>Caches a missed service lookup, as a mod's native binding does.</summary>
+/// <summary>Caches missed service lookups, as a mod's native binding does, in a data pointer and a function pointer; Found caches one that resolved.</summary>
 public static unsafe class MissCache
 {
     private static int _asked;
     private static byte* _table;
     private static bool _looked;
+    private static delegate* unmanaged<int, int> _spawn;
+    private static bool _spawnTried;
 
     private static void Look()
     {
+        Found.Look();
+        if (!_spawnTried)
+        {
+            _spawnTried = true;
+            _asked++;
+            _spawn = (delegate* unmanaged<int, int>)Services.Get("kiln.items", 1);
+        }
         if (_looked) return;
         _looked = true;
         _asked++;
@@ -90,6 +99,21 @@ public static unsafe class MissCache
     public static void LooksAgain()
     {
         Look();
-        if (_asked != 2) throw new InvalidOperationException($"asked {_asked} time(s)");
+        if (_asked != 4 || Found.Asked != 1) throw new InvalidOperationException($"asked {_asked} time(s), found {Found.Asked}");
+    }
+
+    private static class Found
+    {
+        public static int Asked;
+        private static delegate* unmanaged<int, int> _players;
+        private static bool _playersTried;
+
+        public static void Look()
+        {
+            if (_playersTried) return;
+            _playersTried = true;
+            Asked++;
+            _players = (delegate* unmanaged<int, int>)Services.Get("kiln.players", 1);
+        }
     }
 }
