@@ -138,7 +138,7 @@ public sealed class Manifest
         return Parse(range) is { } exact && have == exact;
     }
 
-    /// <summary>"2" reads as 2.0.</summary>
+    /// <summary>Missing parts read as 0: "2", "2.0" and "2.0.0" are equal.</summary>
     private static System.Version? Parse(string text)
-        => System.Version.TryParse(text.Contains('.') ? text : text + ".0", out var v) ? v : null;
+        => System.Version.TryParse(text.Contains('.') ? text : text + ".0", out var v) ? new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)) : null;
 }

@@ -75,6 +75,15 @@ public sealed class LoadingTests
     }
 
     [Fact]
+    public void VersionsThatDifferOnlyByMissingZeroPartsMatch()
+    {
+        using var harness = new KilnHarness();
+        harness.Load<HelloMod>(new ModManifest("zeta") { Version = "2.1.0" });
+        harness.Step();
+        Assert.Equal(ModState.Loaded, harness.Load<HelloMod>(new ModManifest("user").DependsOn("zeta", "2.1")).State);
+    }
+
+    [Fact]
     public void LoadWithoutAManifestReadsThePerModFileThenTheSharedOne()
     {
         var bin = Path.GetDirectoryName(typeof(HelloMod).Assembly.Location)!;
