@@ -53,7 +53,7 @@ namespace Kiln.Permissions
             {
                 return parse(JsonNode.Parse(File.ReadAllText(path)) ?? throw new JsonException("the file is empty"));
             }
-            catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or FormatException or NullReferenceException)
+            catch (Exception ex) when (ex is IOException or JsonException or ArgumentException or InvalidOperationException or FormatException or NullReferenceException)
             {
                 Backend.Current.Log(0, LogLevel.Warning, $"permissions: {path} could not be read, the rules before it stay: {ex.Message}");
                 return null;

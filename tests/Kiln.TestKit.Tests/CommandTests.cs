@@ -60,7 +60,8 @@ public sealed class CommandTests
 
         harness.WritePermissions("""{ "alice": ["kick"] }""");
         harness.WritePermissions("{ not json");
-        Assert.True(harness.HasLog("permissions.json could not be read, the rules before it stay"));
+        harness.WritePermissions("""{ "alice": ["ban"], "alice": ["build"] }""");
+        Assert.Equal(2, harness.FindLogs("permissions.json could not be read, the rules before it stay").Count);
         Assert.True(harness.RunCommand(alice, "kick bob").Ok);
 
         var fault = Assert.Throws<ModFaultException>(() => harness.RunCommand("crash"));
