@@ -132,9 +132,9 @@ public sealed class KilnTestSession : IDisposable
         // The first test, and the first test after a retirement, pays for a build and a setup; the
         // tests after it reuse that harness.
         _harness ??= Start();
-        // The restart note is never cleared, so every test after a rebuild carries it in its
-        // notes.
+        // The restart note goes to this result only; the tests after it ran on the same harness.
         var notes = _restartNote == null ? [] : new[] { _restartNote };
+        _restartNote = null;
         // _mod is set whenever _harness is: Start assigns both or throws, and Retire clears both.
         return _harness.RunCore(_mod!.Id, name, _options, notes);
     }
