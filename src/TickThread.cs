@@ -95,6 +95,8 @@ internal sealed class TickThread
                 _abandonReason ?? "the tick thread was given up on"
             );
         }
+        // Released once the item has finished, so no call leaves a wait handle to the finalizer.
+        item.Done.Dispose();
         // Rethrows the work's exception with its original stack.
         return item.Result();
     }
