@@ -482,6 +482,7 @@ internal sealed class PlayersFake(KilnHarness harness)
             _leaving.Clear();
             _ring.Clear();
             _snapshot = [];
+            _snapPositions.Clear();
         }
     }
 
