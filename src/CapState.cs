@@ -1,5 +1,3 @@
-using Kiln.Api;
-
 namespace Kiln.TestKit;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using Kiln.Testing;
-
 namespace Kiln.TestKit;
 
 /// <summary>

@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Threading;
 using Kiln.Api.Game;
 namespace Kiln.TestKit;
 /// <summary>The players table: <c>status</c>, <c>list</c>, <c>get</c>, <c>find_name</c>,

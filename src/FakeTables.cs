@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Threading;
 namespace Kiln.TestKit;
 
 internal static class FakeTables

@@ -2,9 +2,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.RegularExpressions;
-using Kiln.Api;
-using Kiln.Host;
-using Kiln.Testing;
 
 namespace Kiln.TestKit;
 

@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
 using System.Reflection;
-using System.Runtime;
 using System.Runtime.CompilerServices;
 using Kiln.Api;
-using Kiln.Host;
-using Kiln.Testing;
 
 namespace Kiln.TestKit;
 

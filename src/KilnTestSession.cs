@@ -1,4 +1,3 @@
-using Kiln.Api;
 using Kiln.Testing;
 
 namespace Kiln.TestKit;

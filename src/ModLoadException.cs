@@ -1,5 +1,3 @@
-using Kiln.Host;
-
 namespace Kiln.TestKit;
 
 /// <summary>Thrown when a mod the test asked for did not reach a loaded state.</summary>

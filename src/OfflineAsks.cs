@@ -1,7 +1,5 @@
 namespace Kiln.TestKit;
 
-using global::Kiln;
-
 /// <summary>
 /// Keeps each interface's LATEST offline answer behind a sequence number, so <see
 /// cref="KilnHarness.ChoicesSince"/> answers "what did this step ask for" rather than "what is

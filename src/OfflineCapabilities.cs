@@ -1,5 +1,3 @@
-using Kiln.Api.Game;
-
 namespace Kiln.TestKit;
 
 /// <summary>

@@ -1,8 +1,5 @@
 namespace Kiln.TestKit;
 
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using global::Kiln;
 
 /// <summary>

@@ -1,9 +1,3 @@
-using Kiln.Api;
-using System.Collections.Concurrent;
-using System.Reflection.Metadata;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-
 namespace Kiln.TestKit;
 
 /// <summary>

@@ -1,7 +1,5 @@
 namespace Kiln.TestKit;
 
-using global::Kiln;
-
 /// <summary>
 /// One run the harness stopped by force: what ran, against which bound.
 /// </summary>
