@@ -102,7 +102,7 @@ internal static partial class PlayersTable
                 return FakeTables.Unavailable;
             // Only entities in the last scan's snapshot are found; a player joined since then is
             // NotFound until the next scan.
-            foreach (var player in fake.Snapshot(1))
+            foreach (var player in fake.Snapshot(PlayersAbi.ListAll))
                 if (player.Entity == entity)
                 {
                     *out_ = player;
@@ -127,13 +127,13 @@ internal static partial class PlayersTable
             if (fake is null)
                 return FakeTables.Unavailable;
             var query = name.ToString();
-            var players = fake.Snapshot(1);
+            var players = fake.Snapshot(PlayersAbi.ListAll);
             // Exact pass first, then the ASCII-case-insensitive pass.
             foreach (var exact in new[] { true, false })
             {
                 foreach (var inGame in new[] { true, false })
                     foreach (var player in players)
-                        if ((player.State == 2) == inGame)
+                        if ((player.State == PlayersAbi.StateInGame) == inGame)
                         {
                             var candidate = PlayersFake.NameOf(player);
                             // An exact match anywhere wins over a case-insensitive one.
@@ -181,8 +181,8 @@ internal static partial class PlayersTable
             // Zero is never a real id here, so it is NotFound without a scan.
             if (steamId == 0)
                 return FakeTables.NotFound;
-            foreach (var player in fake.Snapshot(1))
-                if (player.SteamId == steamId && (player.Flags & 2) != 0)
+            foreach (var player in fake.Snapshot(PlayersAbi.ListAll))
+                if (player.SteamId == steamId && (player.Flags & PlayersAbi.HasSteamId) != 0)
                 {
                     *out_ = player;
                     return FakeTables.Ok;
@@ -340,7 +340,7 @@ internal sealed class PlayersFake(KilnHarness harness)
     {
         lock (_lock)
         {
-            s.Source = 1;
+            s.Source = PlayersAbi.SourceRecords;
             s.Records = 0;
             s.Admin = 1;
             s.Positions = 1;
@@ -351,7 +351,7 @@ internal sealed class PlayersFake(KilnHarness harness)
             s.Slots = Slots;
             // Counts come from the snapshot, not the slots, so they match what list returns until
             // the next scan.
-            s.InGame = (uint)_snapshot.Count(p => p.State == 2);
+            s.InGame = (uint)_snapshot.Count(p => p.State == PlayersAbi.StateInGame);
             s.Connected = (uint)_snapshot.Length;
             s.Scans = _scans;
         }
@@ -427,8 +427,8 @@ internal sealed class PlayersFake(KilnHarness harness)
             {
                 // The leave event carries the player as it looked when leaving, before the slot is
                 // freed.
-                var snap = player.Native(2);
-                Emit(2, step, snap);
+                var snap = player.Native(PlayersAbi.StateInGame);
+                Emit(PlayersAbi.EventLeft, step, snap);
                 _slots[player.Slot] = null;
                 player.Phase = FakePlayer.Stage.Left;
                 delivered++;
@@ -450,14 +450,14 @@ internal sealed class PlayersFake(KilnHarness harness)
                     continue;
                 // The position seen by off-thread callers is frozen here, once per scan.
                 player.SeenPosition = player.LivePosition;
-                snapshot.Add(player.Native(2));
+                snapshot.Add(player.Native(PlayersAbi.StateInGame));
                 _snapPositions[(uint)(player.Slot + 1)] = player.SeenPosition;
             }
             // Join events come after leave events in the same scan, so a reader sees a freed slot
             // before it is reused.
             foreach (var player in joined)
             {
-                Emit(1, step, player.Native(2));
+                Emit(PlayersAbi.EventJoined, step, player.Native(PlayersAbi.StateInGame));
             }
             _snapshot = snapshot.ToArray();
             return delivered;

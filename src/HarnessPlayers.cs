@@ -15,7 +15,7 @@ public sealed class HarnessPlayers
     internal HarnessPlayers(KilnHarness harness) => _harness = harness;
 
     /// <summary>16: a dedicated Enshrouded server's slots.</summary>
-    public int Slots => 16;
+    public int Slots => PlayersFake.Slots;
 
     /// <summary>
     /// Joins a player at a free slot. It becomes in-game at the next step (queryable through
@@ -35,7 +35,7 @@ public sealed class HarnessPlayers
         ArgumentException.ThrowIfNullOrEmpty(name);
         // The limit is in UTF-8 bytes, not chars: a 64-char name of two-byte letters is 128 bytes
         // and is refused.
-        if (System.Text.Encoding.UTF8.GetByteCount(name) >= 128)
+        if (System.Text.Encoding.UTF8.GetByteCount(name) >= PlayersAbi.NameMax)
             throw new ArgumentException("a player name has at most 127 bytes of UTF-8", nameof(name));
         // Throws when no players fake is present; the slot limit and the steam id minting happen
         // inside the fake.

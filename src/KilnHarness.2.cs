@@ -45,7 +45,7 @@ public sealed class HarnessWorld
         // The written count is taken before the request, so only a save written after this request
         // ends the wait.
         var before = Fake.Written;
-        if (Fake.Request(4u) != 0)
+        if (Fake.Request(SavesAbi.ReasonRequest) != SavesAbi.Ok)
         {
             throw new InvalidOperationException("the world refused the save request");
         }

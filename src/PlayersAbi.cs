@@ -10,7 +10,7 @@ internal static class PlayersAbi
 {
     public const uint Version = 1;
     /// <summary>
-    /// Keep equal to the Player.Name buffer size, written there as a literal.
+    /// The size of the Player.Name buffer.
     /// </summary>
     public const int NameMax = 128;
     public const uint MaxSlots = 64;
@@ -51,7 +51,7 @@ internal static class PlayersAbi
         public double X, Y, Z;        // valid iff HasPosition
         public ulong JoinedStep;
         public uint NameLen;
-        public fixed byte Name[128];
+        public fixed byte Name[NameMax];
         public uint Reserved;
     }
 

@@ -9,7 +9,7 @@ namespace Kiln.TestKit;
 /// own static [UnmanagedCallersOnly] methods (GetStatus, Request, NextEvent, SetPump, Path,
 /// SetPumpInterval). Every entry reads `Fake` fresh on each call; while no fake is active a
 /// request gets "not running", NextEvent finds no event and GetStatus leaves the facts empty,
-/// and an entry that fails returns 7 without writing its out-parameter.
+/// and an entry that fails returns FakeTables.Internal without writing its out-parameter.
 /// </summary>
 internal static unsafe class SavesTable
 {
@@ -73,7 +73,7 @@ internal static unsafe class SavesTable
             *out_ = status;
             return SavesAbi.Ok;
         }
-        catch { return 7; }
+        catch { return FakeTables.Internal; }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -92,7 +92,7 @@ internal static unsafe class SavesTable
                 _ => SavesAbi.Argument
             };
         }
-        catch { return 7; }
+        catch { return FakeTables.Internal; }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -107,7 +107,7 @@ internal static unsafe class SavesTable
             *out_ = @event.Value;
             return SavesAbi.Ok;
         }
-        catch { return 7; }
+        catch { return FakeTables.Internal; }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -143,7 +143,7 @@ internal static unsafe class SavesTable
             if (capacity > (nuint)utf8.Length) buffer[utf8.Length] = 0;
             return SavesAbi.Ok;
         }
-        catch { return 7; }
+        catch { return FakeTables.Internal; }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]

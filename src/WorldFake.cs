@@ -166,9 +166,9 @@ internal sealed partial class WorldFake
     // A test's own lever: players leaving arms a request.
     public void PlayersLeft(int count)
     {
-        // Reason 3 is passed straight through and is not one of the reasons SavesTable accepts
-        // from outside.
-        if (count > 0) Request(3);
+        // The player-left reason is passed straight through and is not one of the reasons
+        // SavesTable accepts from outside.
+        if (count > 0) Request(SavesAbi.ReasonPlayerLeft);
     }
 
     public void AfterScan()
@@ -203,7 +203,7 @@ internal sealed partial class WorldFake
             // and never overlaps another save.
             CompleteWrite(step);                               // a save the game had begun still completes
             _pending = null;                                   // a waiting request is abandoned
-            Accept(2, step);
+            Accept(SavesAbi.ReasonShutdown, step);
         }
         Pump(SavesAbi.DrainRequests);
         // The shutdown save completes right away without waiting for a step, so save_done is
