@@ -139,12 +139,12 @@ public sealed class KilnHarness : IDisposable
             KitBackend.Instance.Attach(this);
             Capabilities = new HarnessCapabilities();
             KitBackend.Instance.Capabilities.Report(
-                "testkit-harness",
+                HarnessCapabilities.HarnessOwner,
                 "tick",
                 CapState.Available,
                 CapReason.None,
                 "the harness steps the server world by hand",
-                "testkit");
+                KitBackend.CapabilityOwner);
             // Statics are reset before the fakes and the manager are made, so they read the kiln
             // paths of this harness and not of the one before it.
             ResetStatics();
@@ -549,7 +549,7 @@ public sealed class KilnHarness : IDisposable
             Lifecycle.StartedAtStep = 0;
             GameLanguageSource.ResetForTests();
             Capabilities.Clear();
-            KitBackend.Instance.Capabilities.Withdraw("testkit-harness", "tick");
+            KitBackend.Instance.Capabilities.Withdraw(HarnessCapabilities.HarnessOwner, "tick");
             ResetConfig();
             KilnPaths.Root = null;
             KilnPaths.Config = null;
@@ -1139,7 +1139,7 @@ public sealed class KilnHarness : IDisposable
     }
 
     /// <summary>Queue the game's world-running line.</summary>
-    public void ReportWorldRunning() => GameLog("[gameflow] Switching state from LoadEcsScene to Run", LogLevel.Info);
+    public void ReportWorldRunning() => GameLog("[gameflow] " + WorldRunningLine, LogLevel.Info);
 
     /// <summary>Stop the server: the next step posts ServerStopping and unloads the mods.</summary>
     /// <param name="reason">The reason ServerStopping carries.</param>
@@ -1323,7 +1323,7 @@ public sealed class KilnHarness : IDisposable
         Lifecycle.Phase = ServerPhase.Running;
         Lifecycle.StartedAtStep = step;
         if (source == "timeout")
-            _host.Log(LogLevel.Warning, "lifecycle: 'Switching state from LoadEcsScene to Run' not seen in the game log; ServerStarted fires anyway");
+            _host.Log(LogLevel.Warning, $"lifecycle: '{WorldRunningLine}' not seen in the game log; ServerStarted fires anyway");
         _mods.PostEvent(new ServerStartedEvent(step, source));
         _host.Log(LogLevel.Info, $"lifecycle: server started (step {step}, {source})");
         // RunAllInTheRunner sets SuppressAutoTests so that the auto tests do not start a second

@@ -64,7 +64,7 @@ internal static class SavesReset
         var m = Resolve(saves);
         // A service left in state 2 while the kit's table is attached: let it look for the
         // table again and put it back to idle.
-        if (m.State.GetValue(null) is 2 && KitBackend.Instance.HasTable("kiln.saves"))
+        if (m.State.GetValue(null) is 2 && KitBackend.Instance.HasTable(FakeTables.SavesService))
         {
             m.Looked.SetValue(null, false);
             m.State.SetValue(null, 0);

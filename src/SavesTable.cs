@@ -24,7 +24,7 @@ internal static unsafe class SavesTable
     private static void* _pumpUser;
     private static uint _pumpInterval;
 
-    private static WorldFake Fake => FakeTables.Active("kiln.saves")?.WorldFake;
+    private static WorldFake Fake => FakeTables.Active(FakeTables.SavesService)?.WorldFake;
 
     /// <summary>A test's own pacing: while non-zero, a scan with nothing queued pumps only once
     /// at least this many game steps have passed since the last pump.</summary>
