@@ -427,8 +427,7 @@ internal sealed class PlayersFake(KilnHarness harness)
             {
                 // The leave event carries the player as it looked when leaving, before the slot is
                 // freed.
-                var snap = player.Native(PlayersAbi.StateInGame);
-                Emit(PlayersAbi.EventLeft, step, snap);
+                Emit(PlayersAbi.EventLeft, step, player.Native(PlayersAbi.StateInGame));
                 _slots[player.Slot] = null;
                 player.Phase = FakePlayer.Stage.Left;
                 delivered++;

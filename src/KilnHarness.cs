@@ -511,7 +511,6 @@ public sealed class KilnHarness : IDisposable
             // skipped and the mods are retired from this thread.
             if (_tick.AbandonReason is null)
             {
-                // The stop gets its own watchdog budget.
                 var prev = _tick.Watchdog;
                 // The stop gets its own watchdog budget, StopTimeout, so a slow OnUnload is
                 // stopped just as a stuck test would be; the old watchdog is put back afterwards.
@@ -723,7 +722,7 @@ public sealed class KilnHarness : IDisposable
             }
             else
                 throw new FileNotFoundException(
-                    $"no manifest for {name}: pass a ModManifest, or put {name}.kiln.mod.json next to {dll} (or a {"kiln.mod.json"} whose entryAssembly is {dll}) in {source}");
+                    $"no manifest for {name}: pass a ModManifest, or put {name}.kiln.mod.json next to {dll} (or a kiln.mod.json whose entryAssembly is {dll}) in {source}");
             manifestJson = JsonNode.Parse(File.ReadAllText(manifestPath), documentOptions: new JsonDocumentOptions
             {
                 CommentHandling = JsonCommentHandling.Skip,
@@ -1044,7 +1043,7 @@ public sealed class KilnHarness : IDisposable
         ArgumentNullException.ThrowIfNull(json);
         ThrowIfDisposed();
         File.WriteAllText(Path.Combine(ConfigDirectory, "permissions.json"), json);
-        Call(ReloadPermissionsNow);
+        Call(ReloadPermissions);
     }
 
     /// <summary>Write enshrouded_server.json in the server folder and reload the permissions.</summary>
@@ -1053,11 +1052,8 @@ public sealed class KilnHarness : IDisposable
         ArgumentNullException.ThrowIfNull(json);
         ThrowIfDisposed();
         File.WriteAllText(Path.Combine(ServerDirectory, "enshrouded_server.json"), json);
-        Call(ReloadPermissionsNow);
+        Call(ReloadPermissions);
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void ReloadPermissionsNow() => Kiln.Permissions.Permissions.Reload();
 
     private void StartPlayers()
     {
@@ -1266,13 +1262,9 @@ public sealed class KilnHarness : IDisposable
     {
         if (_stopping) return;
         WorldFake?.BeforeStep(step, _started);
-        int playersLeft;
         // WorldFake.PlayersLeft is only called when the scan returns a count.
         if (PlayersFake?.Scan(step) is { } left)
-        {
-            playersLeft = left;
-            WorldFake?.PlayersLeft(playersLeft);
-        }
+            WorldFake?.PlayersLeft(left);
         WorldFake?.AfterScan();
     }
 
@@ -1634,9 +1626,9 @@ public sealed class KilnHarness : IDisposable
         Call(() =>
         {
             // Either callback value ends the stepping loop below.
-            if (!_mods.StartTests(id, null, (r, e) => { var localReport = r; var localError = e; error = localError; report = localReport; }, out var why))
+            if (!_mods.StartTests(id, null, (r, e) => { report = r; error = e; }, out var why))
                 throw new InvalidOperationException(why);
-        }, "RunAllInTheRunner");
+        });
         // Stepping is paced at 1 ms, so the give-up bound of 100000 steps is at least about 100 s
         // of real time.
         StepUntil(() => report is not null || error is not null, maxSteps: 100_000, pace: TimeSpan.FromMilliseconds(1));
