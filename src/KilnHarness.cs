@@ -474,10 +474,10 @@ public sealed class KilnHarness : IDisposable
                 // Kiln.Saves is not there: no provider to keep.
             }
         }
-        var slots = WorldConfigs.DirectoryProvider;
+        var provider = WorldConfigs.DirectoryProvider;
         // Reset clears the provider along with the stores, so it is put back on the next line.
         Config.Reset();
-        WorldConfigs.DirectoryProvider = slots;
+        WorldConfigs.DirectoryProvider = provider;
     }
 
     /// <summary>Re-read the permissions when the Kiln.Permissions assembly is loaded.</summary>
@@ -700,7 +700,7 @@ public sealed class KilnHarness : IDisposable
         var source = Path.GetDirectoryName(assembly.Location)!;
         var name = assembly.GetName().Name!;
         var dll = name + ".dll";
-        var fromNextToKiln = false;
+        var fromSharedManifest = false;
         JsonObject manifestJson;
         if (manifest is not null)
         {
@@ -718,7 +718,7 @@ public sealed class KilnHarness : IDisposable
             else if (File.Exists(shared) && EntryOfFile(shared) is { } entry && string.Equals(entry, dll, StringComparison.OrdinalIgnoreCase))
             {
                 manifestPath = shared;
-                fromNextToKiln = true;
+                fromSharedManifest = true;
             }
             else
                 throw new FileNotFoundException(
@@ -754,7 +754,7 @@ public sealed class KilnHarness : IDisposable
         // when the shared kiln.mod.json described this mod.
         var localesFrom = manifest?.LocalesDirectory
             ?? (Directory.Exists(Path.Combine(source, name + ".locales")) ? Path.Combine(source, name + ".locales")
-                : fromNextToKiln ? Path.Combine(source, "locales") : null);
+                : fromSharedManifest ? Path.Combine(source, "locales") : null);
         if (localesFrom is not null && Directory.Exists(localesFrom))
             CopyTree(localesFrom, Path.Combine(folder, "locales"));
         return Admit(id, folder);
@@ -780,7 +780,7 @@ public sealed class KilnHarness : IDisposable
         var id = doc?["id"]?.ToString() is { Length: > 0 } folderId ? folderId : Path.GetFileName(source);
         // Keep the Kiln.* files the manifest names: the entry assembly and the exports.
         var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (doc?["entryAssembly"]?.ToString() is { } author) keep.Add(author);
+        if (doc?["entryAssembly"]?.ToString() is { } entryAssembly) keep.Add(entryAssembly);
         if (doc?["exports"] is JsonArray declaredExports)
             foreach (var e in declaredExports)
                 if (e?.ToString() is { } export) keep.Add(export);
@@ -918,8 +918,8 @@ public sealed class KilnHarness : IDisposable
     private string NewModFolder(string id)
     {
         // The id names the folder as written: one that holds a separator or is "." or ".." is refused.
-        foreach (var segment in id)
-            if (segment is '/' or '\\' || segment == Path.DirectorySeparatorChar || id is "." or "..")
+        foreach (var character in id)
+            if (character is '/' or '\\' || character == Path.DirectorySeparatorChar || id is "." or "..")
                 throw new ArgumentException($"mod id '{id}' cannot name a folder", nameof(id));
         lock (_handles)
             if (_handles.ContainsKey(id)) throw new InvalidOperationException($"the harness already has a mod {id}");

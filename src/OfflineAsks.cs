@@ -2,7 +2,7 @@ namespace Kiln.TestKit;
 
 /// <summary>
 /// Keeps each interface's LATEST offline answer behind a sequence number, so <see
-/// cref="KilnHarness.ChoicesSince"/> answers "what did this step ask for" rather than "what is
+/// cref="Since"/> answers "what did this step ask for" rather than "what is
 /// pending right now".
 /// </summary>
 /// <remarks>

@@ -51,7 +51,7 @@ internal static class SavesReset
 
     private static InvalidOperationException Missing(string what) => new(
         "Kiln.TestKit cannot reset Kiln.Saves between harnesses: " + what + " is not there any more " +
-        "(see T2-needs N1: the kit needs a reset of the service's own)");
+        "(the kit needs a reset of the service's own)");
 
     public static void BetweenHarnesses()
     {
