@@ -21,7 +21,7 @@ internal static partial class MissCaches
     private static readonly HashSet<Type> Askers = [];
     private static readonly HashSet<Assembly> Assemblies = [];
     private static readonly HashSet<Type> Known = [];
-    private static readonly List<(FieldInfo Flag, FieldInfo[] Slot)> Sites = [];
+    private static readonly List<(FieldInfo Flag, FieldInfo[] Slots)> Sites = [];
     /// <summary>
     /// Set when Note adds a new asker; Rearm rescans only while it is set, so a pass with no new
     /// askers only resets flags.
@@ -105,14 +105,14 @@ internal static partial class MissCaches
                 }
             }
             // Reset each flag whose pointer fields are all still unresolved.
-            foreach (var (flag, slot) in Sites)
+            foreach (var (flag, slots) in Sites)
             {
                 try
                 {
                     // A slot holding any non-zero address means the lookup succeeded, so its miss
                     // flag is left as it is. A data pointer boxes as a Pointer, a function pointer as
                     // an IntPtr.
-                    if (slot.Any(f => f.GetValue(null) switch { Pointer p => (nint)Pointer.Unbox(p) != 0, nint n => n != 0, _ => false }))
+                    if (slots.Any(f => f.GetValue(null) switch { Pointer p => (nint)Pointer.Unbox(p) != 0, nint n => n != 0, _ => false }))
                     {
                         continue; // a slot resolved: the flag is accurate
                     }
